@@ -28,7 +28,7 @@ public class RuleTests
     public void Calculate_SubtotalsExpensesScaledGroupsAndBlankUnits()
     {
         var a = Node(2, "m", 2.5m, 101);                       // 252.5 → 253 in mode 0
-        var blank = Node(3, "", 1, 1000);                      // in the total and the expense base, not the subtotal
+        var blank = Node(3, "", 1, 1000);                      // in the total, not the subtotal
         var subtotal = new EstimateNode { Id = 4, IsSubtotal = true };
         var scaled = Node(5, "m2", 3, 0, Node(6, "m2", 1, 100), Node(7, "m2", 1, 50));
         scaled.ScaleByQty = true;                             // 150 per m2 × 3

@@ -12,7 +12,9 @@ namespace MitsumoriHelperMcp.Tests;
 public class ToolTests
 {
     private readonly string _dir = Sample.DataFolder();
-    private Func<string, string, string> Call => Sample.Tools(_dir);
+    private readonly Func<string, string, string> Call;
+
+    public ToolTests() => Call = Sample.Tools(_dir);
 
     [Fact]
     public void ListDatabases_CountsEstimates_AndMarksUnreadableFiles()
