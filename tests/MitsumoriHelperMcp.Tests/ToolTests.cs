@@ -83,6 +83,8 @@ public class ToolTests
         Assert.Contains("| 2026年度 | C26-020 | 佐藤邸 屋根塗装工事 > 塗装工事 | [601] 屋根塗装 シリコン |", text);
 
         Assert.Contains("検索結果: 1 件", Call("search_items", """{"keyword":"シリコン","estimate":"C26-020"}"""));
+        // an estimate filter that fits several estimates reports them, even over every database
+        Assert.Contains("「C26」に該当する見積が 2 件あります。", Assert.Throws<ToolException>(() => Call("search_items", """{"keyword":"シリコン","estimate":"C26"}""")).Message);
 
         // groups are left out unless asked for
         Assert.Contains("検索結果: 1 件", Call("search_items", """{"keyword":"防水"}"""));

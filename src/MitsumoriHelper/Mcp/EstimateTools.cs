@@ -225,7 +225,7 @@ public sealed class EstimateTools
             {
                 EstimateNode root;
                 try { root = FindEstimate(book, estimate); }
-                catch (ToolException) when (db == null) { continue; } // 全 DB 検索時は該当しない DB を飛ばす
+                catch (ToolException e) when (db == null && e.NotFound) { continue; } // 全 DB 検索時は該当しない DB を飛ばす（候補が複数なら知らせる）
                 scope = Descendants(root);
             }
             else
@@ -336,7 +336,7 @@ public sealed class EstimateTools
             throw new ToolException($"「{spec}」に該当する見積が {byName.Count} 件あります。見積ID か行IDで指定してください:\n"
                 + string.Join("\n", byName.Select(r => $"- 行ID {r.Id}　見積ID {r.EstimateNo}　{r.DisplayName}（{r.IssueDate}）")));
 
-        throw new ToolException($"{book.FileTitle} に「{spec}」の見積はありません。list_estimates で確認してください。");
+        throw new ToolException($"{book.FileTitle} に「{spec}」の見積はありません。list_estimates で確認してください。", notFound: true);
     }
 
     private static IEnumerable<EstimateNode> Descendants(EstimateNode n)
