@@ -372,7 +372,7 @@ public sealed class EstimateTools
         {
             // A group that does not scale its estimate is a lump sum, shown as quantity 1 and unit
             // 式.
-            string q = c.ScalesEstimate ? Num(c.Qty) : "1", u = c.ScalesEstimate ? c.Unit : "式";
+            string q = c.ScalesEstimate ? Num(c.Qty) : "1", u = c.ScalesEstimate ? c.Unit : AmountCalculator.LumpSumUnit;
             string aq = c.ScalesActual ? Num(c.ActQty) : "1";
             return $"| [{c.Id}] {Cell(c.DisplayName)} | 階層（明細{CountLeaves(c)}行） |  | {q} | {u} | {Yen(c.EstUnitAmount)} | {Yen(c.EstAmount)} | {aq} | {Yen(c.ActUnitAmount)} | {Yen(c.ActAmount)} | {Cell(c.Remarks)} |";
         }
